@@ -56,8 +56,9 @@ namespace KactusBridge
         }
 
         /// <summary>
-        /// Retries once after reconnecting on communication or timeout errors. A second failure
-        /// inside the catch block is not caught here and reaches the COM caller unchanged.
+        /// Retries once after reconnecting on communication errors. A timeout is not retried, since
+        /// the server may already have applied the delta. A second failure inside the catch block
+        /// is not caught here and reaches the COM caller unchanged.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -78,11 +79,9 @@ namespace KactusBridge
                 object tm = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return tm == null ? DBNull.Value : tm;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object tm = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return tm == null ? DBNull.Value : tm;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -186,7 +185,7 @@ namespace KactusBridge
             }
             catch (TimeoutException ex)
             {
-                // Timeouts are not retried here, unlike in AS_ApplyUpdates and AS_GetRecords.
+                // Timeouts are not retried here, unlike in AS_GetRecords.
                 throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
@@ -302,12 +301,16 @@ namespace KactusBridge
             }
         }
         /// <summary>
-        /// Replaces the channel without closing the previous one.
+        /// Aborts the previous channel, which a reconnect finds faulted, before replacing it.
         /// </summary>
         public void Set_Appserver(String valueA, String valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<KactusBridge.ServiceReference.IAppServerService>(valueA, valueB).Channel; 
         }
 
@@ -525,8 +528,9 @@ namespace KactusBridge
         }
 
         /// <summary>
-        /// Retries once after reconnecting; the cast is repeated in each branch because the try
-        /// block's locals are out of scope there.
+        /// Retries once after reconnecting on communication errors; the cast is repeated there
+        /// because the try block's locals are out of scope. A timeout is not retried, since the
+        /// server may already have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -552,14 +556,9 @@ namespace KactusBridge
                 pDataOUT = valuesOut;
                 return resultado;               
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] values = (object[])pDataIN;
-                object[] valuesOut;
-                int resultado = com.EjecutarSQL(values, out valuesOut, out pStError);
-                pDataOUT = valuesOut;
-                return resultado;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

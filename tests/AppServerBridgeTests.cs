@@ -1,7 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AppServerStub;
 using KactusBridge;
 using Xunit;
@@ -42,6 +44,16 @@ namespace Tests
             Assert.Equal(0, errorCount);
         }
 
+        /// <summary>
+        /// Makes the stand-in run each call but answer after the bridge's channel has stopped waiting.
+        /// </summary>
+        private void DelayReplies()
+        {
+            server.ReplyDelay = 1000;
+            IContextChannel channel = (IContextChannel)typeof(AppServerBridge).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bridge);
+            channel.OperationTimeout = TimeSpan.FromMilliseconds(200);
+        }
+
         [Fact]
         public void ProgramLoginAcceptsUserAndRefusesEmptyOne()
         {
@@ -76,6 +88,14 @@ namespace Tests
             object[] rows = (object[])bridge.AS_GetRecords("EMPLEADOS", -1, out int recsOut, 0, null, ref parameters, ref ownerData);
             Assert.Equal(2, recsOut);
             Assert.Equal(new object[] { "E2", "Luis", 950 }, rows[1]);
+
+            // Updates that the server applied but answered too late are not sent a second time.
+            DelayReplies();
+            object[] late = { new object[] { "E3", "Eva", 800 } };
+            Assert.StartsWith("System.TimeoutException", Assert.Throws<COMException>(() => bridge.AS_ApplyUpdates("EMPLEADOS", late, -1, out _, ref ownerData)).Message);
+            server.ReplyDelay = 0;
+            bridge.AS_GetRecords("EMPLEADOS", -1, out recsOut, 0, null, ref parameters, ref ownerData);
+            Assert.Equal(3, recsOut);
         }
 
         [Fact]
@@ -194,6 +214,11 @@ namespace Tests
             Assert.Equal("SQL text required", error);
             COMException ex = Assert.Throws<COMException>(() => bridge.EjecutarSQL("select 1", out _, out _));
             Assert.StartsWith("System.InvalidCastException", ex.Message);
+
+            // A statement that the server ran but answered too late is not run a second time.
+            DelayReplies();
+            ex = Assert.Throws<COMException>(() => bridge.EjecutarSQL(new object[] { "update x" }, out _, out _));
+            Assert.StartsWith("System.TimeoutException", ex.Message);
         }
 
         [Fact]

@@ -33,6 +33,11 @@ namespace AppServerStub
         public int Port => ((IPEndPoint)tcp.LocalEndpoint).Port;
 
         /// <summary>
+        /// Milliseconds each reply waits after its call has run, so a test can make a call time out.
+        /// </summary>
+        public int ReplyDelay { get; set; }
+
+        /// <summary>
         /// Stops listening and drops every open session.
         /// </summary>
         public void Dispose()
@@ -83,6 +88,7 @@ namespace AppServerStub
                 {
                     Message request = encoder.ReadMessage(new ArraySegment<byte>(ReadBytes(stream, ReadSize(stream))), buffers);
                     ArraySegment<byte> reply = encoder.WriteMessage(Dispatch(service, request, encoder.MessageVersion), int.MaxValue, buffers);
+                    Thread.Sleep(ReplyDelay);
                     MemoryStream frame = new MemoryStream();
                     frame.WriteByte(0x06);
                     uint size = (uint)reply.Count;
