@@ -27,8 +27,8 @@ namespace KactusBridge
         /// The two connection values last passed to Set_Appserver, kept so a reconnect rebuilds the
         /// channel with the same settings.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// Client-facing text appended to timeout and communication errors in place of the WCF
         /// message.
@@ -48,7 +48,7 @@ namespace KactusBridge
         {
             // A new channel is needed because a channel that threw a CommunicationException is
             // faulted and cannot carry further calls.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -303,15 +303,15 @@ namespace KactusBridge
         /// <summary>
         /// Aborts the previous channel, which a reconnect finds faulted, before replacing it.
         /// </summary>
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String host, String port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<KactusBridge.ServiceReference.IAppServerService>(valueA, valueB).Channel; 
+            com = new ServiceWrapper<KactusBridge.ServiceReference.IAppServerService>(host, port).Channel; 
         }
 
         void OnChannelFaulted(object sender, EventArgs e)

@@ -14,7 +14,7 @@ namespace KactusBridge
         /// <summary>
         /// Must be called first; the two values are also kept for automatic reconnects.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String host, String port);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
