@@ -111,7 +111,7 @@ namespace KactusBridge
             object[] listParams;
             // A scalar is wrapped as a single-element array; an existing array is passed through
             // as is.
-            if ((Params is Object[]) && !(Params is System.DBNull))
+            if (Params is Object[])
             {
                 listParams = (object[])Params;
             }
@@ -481,8 +481,7 @@ namespace KactusBridge
             try
             {
                 object[] values = (object[])pDataIN;
-                int resultado = com.GenerarRMT(values);
-                return resultado;
+                return com.GenerarRMT(values);
             }
             catch (FaultException ex)
             {
@@ -573,7 +572,7 @@ namespace KactusBridge
         {
             if (com != null)
             {
-                if (((IClientChannel)com).State == CommunicationState.Faulted) // the channel will be in the the Faulted state if an exception was thrown from the service
+                if (((IClientChannel)com).State == CommunicationState.Faulted) // the channel will be in the Faulted state if an exception was thrown from the service
                 {
                     ((IClientChannel)com).Abort();
                 }
